@@ -75,13 +75,14 @@ public class BootstrapperTests : IDisposable
                 lock (output) output.AppendLine(e.Data);
                 if (e.Data?.Contains("Press any key to close...") == true) asked.TrySetResult();
             };
+            string Output() { lock (output) return output.ToString(); }
             run.BeginOutputReadLine();
-            Assert.True(asked.Task.Wait(TimeSpan.FromSeconds(60)), "no key was asked for:\n" + output);
+            Assert.True(asked.Task.Wait(TimeSpan.FromSeconds(60)), "no key was asked for:\n" + Output());
             run.StandardInput.Write('x');
             run.StandardInput.Flush();
-            Assert.True(run.WaitForExit(TimeSpan.FromSeconds(30)), "still running after the key:\n" + output);
+            Assert.True(run.WaitForExit(TimeSpan.FromSeconds(30)), "still running after the key:\n" + Output());
             run.WaitForExit();
-            return (run.ExitCode, output.ToString());
+            return (run.ExitCode, Output());
         }
         finally
         {
