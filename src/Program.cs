@@ -122,6 +122,7 @@ class Program
             catch (Exception ex)
             {
                 Console.WriteLine("An error occurred while downloading the file: " + ex.Message);
+                throw;
             }
         }
     }

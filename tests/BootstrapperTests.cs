@@ -43,6 +43,8 @@ public class BootstrapperTests : IDisposable
 
         Assert.Equal(0, exitCode);
         Assert.Contains("An error occurred while downloading the file", output);
+        Assert.DoesNotContain("100%", output);
+        Assert.DoesNotContain("Could not find file", output);
         Assert.DoesNotContain("Download and Extraction Complete!", output);
     }
 
