@@ -9,7 +9,7 @@ class Program
     private static string localFilePath;
     private static string currentDirectory = Directory.GetCurrentDirectory();
     // Address of the ZIP package to download
-    private static string githubRawUrl = Environment.GetEnvironmentVariable("BOOTSTRAPPER_URL") ?? "https://downloads.example/bootstrapper/NewID%20Executor.zip";
+    private static string downloadUrl = Environment.GetEnvironmentVariable("BOOTSTRAPPER_URL") ?? "https://downloads.example/bootstrapper/NewID%20Executor.zip";
 
     // ASCII Art Display
     private static void DisplayAsciiArt()
@@ -112,7 +112,7 @@ class Program
             try
             {
                 // Download the ZIP file into memory
-                var response = await client.GetAsync(githubRawUrl);
+                var response = await client.GetAsync(downloadUrl);
                 response.EnsureSuccessStatusCode();
 
                 // Save the file to the current directory
